@@ -1,0 +1,73 @@
+using System.Collections.Generic;
+using PriroTia.Common;
+
+namespace PriroTia.Client.WebSocket.Actions
+{
+    public interface IEffectLoader
+    {
+        IDictionary<string, IEffect> Effects { get; }
+
+        void Load();
+
+        void Unload();
+
+        public bool CloneEffect(string sourceEffectID, params string[] destEffectIDs)
+        {
+            if ((destEffectIDs?.Length ?? 0) <= 0)
+            {
+                Log.Error("No destination effect IDs provided for cloning.");
+                return false;
+            }
+
+            if (!Effects.TryGetValue(sourceEffectID, out var effect))
+            {
+                Log.Error($"Effect '{sourceEffectID}' not found.");
+                return false;
+            }
+
+            foreach (var destID in destEffectIDs)
+            {
+                if (Effects.ContainsKey(destID))
+                {
+                    Log.Error($"Effect '{destID}' already exists. Clone operation aborted.");
+                    return false;
+                }
+            }
+
+            // Every check runs before cloning, so a failure up to here leaves Effects unchanged.
+            if (effect is not ICloneableEffect clonableEffect)
+            {
+                Log.Error($"Effect '{sourceEffectID}' does not support cloning.");
+                return false;
+            }
+
+            // One clone instance is registered under every destination ID.
+            var newEffect = clonableEffect.Clone(destEffectIDs);
+            var success = true;
+
+            foreach (var destEffectID in destEffectIDs)
+            {
+                // A blank ID is caught only here, after earlier IDs may already be added, so false
+                // can come back with some clones registered.
+                if (string.IsNullOrWhiteSpace(destEffectID))
+                {
+                    Log.Error("Destination effect IDs cannot be null or whitespace.");
+                    success = false;
+                    continue;
+                }
+
+                // An ID repeated in destEffectIDs passes the earlier check, but its second TryAdd
+                // fails.
+                if (!Effects.TryAdd(destEffectID, newEffect))
+                {
+                    Log.Error($"Effect '{destEffectID}' already exists. Clone operation failed.");
+                    success = false;
+                }
+
+                Log.Debug($"Effect '{sourceEffectID}' cloned to '{destEffectID}'.");
+            }
+
+            return success;
+        }
+    }
+}
