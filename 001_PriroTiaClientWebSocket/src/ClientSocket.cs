@@ -40,6 +40,12 @@ namespace PriroTia.Client.WebSocket
         /// </summary>
         private static readonly TimeSpan RECONNECT_TIME = TimeSpan.FromSeconds(5);
         private static readonly TimeSpan THREAD_SHUTDOWN_TIMEOUT = TimeSpan.FromSeconds(2);
+        /// <summary>
+        /// The service's addresses, each replaceable by an environment variable that is read when
+        /// the address is used.
+        /// </summary>
+        private static string PUBSUB_URL => Environment.GetEnvironmentVariable("PRIROTIA_PUBSUB_URL") ?? "wss://pubsub.prirotia.live/";
+        private static string OPENAPI_URL => (Environment.GetEnvironmentVariable("PRIROTIA_OPENAPI_URL") ?? "https://openapi.prirotia.live/").TrimEnd('/') + "/";
         // A connected session should see control traffic well inside the five-minute ping cadence.
         private static readonly TimeSpan INBOUND_STALL_TIMEOUT = TimeSpan.FromMinutes(11);
         /// <summary>
@@ -196,7 +202,7 @@ namespace PriroTia.Client.WebSocket
                 System.Net.SecurityProtocolType.Tls13;
             // The socket is created but not connected. Connect or the reconnect timer opens it
             // later.
-            m_ws = new WebSocketSharp.CustomHeaders.WebSocket("wss://pubsub.prirotia.live/")
+            m_ws = new WebSocketSharp.CustomHeaders.WebSocket(PUBSUB_URL)
             {
                 CustomHeaders = new[]
                 {
@@ -585,14 +591,13 @@ namespace PriroTia.Client.WebSocket
 
             try
             {
-                var payloadBase64 = parts[1];
+                // A JWT payload is base64url: '-' and '_' stand for '+' and '/'.
+                var payloadBase64 = parts[1].Replace('-', '+').Replace('_', '/');
                 // Ensure correct padding if needed
                 int padding = payloadBase64.Length % 4;
                 if (padding > 0)
                     payloadBase64 += new string('=', 4 - padding);
 
-                // Convert.FromBase64String accepts only standard base64. A payload that contains
-                // '-' or '_' throws and is reported as a decode failure.
                 var payloadBytes = Convert.FromBase64String(payloadBase64);
                 var payloadJson = Encoding.UTF8.GetString(payloadBytes);
 
@@ -654,7 +659,7 @@ namespace PriroTia.Client.WebSocket
             // The server identifies the token to extend by its jti claim. The token string itself
             // is not sent.
             var payload = new { jti = m_localUser.jti };
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://openapi.prirotia.live/auth/token/extend")
+            var request = new HttpRequestMessage(HttpMethod.Post, OPENAPI_URL + "auth/token/extend")
             {
                 Headers = { Accept = { new MediaTypeWithQualityHeaderValue("application/json") } },
                 Content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json") { Headers = { ContentType = new MediaTypeHeaderValue("application/json") } },
@@ -696,7 +701,7 @@ namespace PriroTia.Client.WebSocket
                 code = code,
                 codeVerifier = codeVerifier
             };
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://openapi.prirotia.live/auth/application/token")
+            var request = new HttpRequestMessage(HttpMethod.Post, OPENAPI_URL + "auth/application/token")
             {
                 Headers = { Accept = { new MediaTypeWithQualityHeaderValue("application/json") } },
                 Content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json") { Headers = { ContentType = new MediaTypeHeaderValue("application/json") } },
@@ -917,7 +922,7 @@ namespace PriroTia.Client.WebSocket
 
             // forceNew is passed through to the server unchanged.
             var payload = new { gameID = this.GameID, forceNew = forceNew };
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://openapi.prirotia.live/game-session/start")
+            var request = new HttpRequestMessage(HttpMethod.Post, OPENAPI_URL + "game-session/start")
             {
                 Headers =
                 {
@@ -979,7 +984,7 @@ namespace PriroTia.Client.WebSocket
             // The stop request is sent even when no session ID is stored, in which case
             // gameSessionID is serialized as null.
             var payload = new { gameSessionID = this.m_sessionID };
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://openapi.prirotia.live/game-session/stop")
+            var request = new HttpRequestMessage(HttpMethod.Post, OPENAPI_URL + "game-session/stop")
             {
                 Headers =
                 {
@@ -1035,7 +1040,7 @@ namespace PriroTia.Client.WebSocket
             };
             var json = JsonConvert.SerializeObject(payload);
 
-            var request = new HttpRequestMessage(HttpMethod.Put, "https://openapi.prirotia.live/menu/custom-effects")
+            var request = new HttpRequestMessage(HttpMethod.Put, OPENAPI_URL + "menu/custom-effects")
             {
                 Headers =
                 {
@@ -1085,7 +1090,7 @@ namespace PriroTia.Client.WebSocket
             if (effectIDs != null) payload["effectIDs"] = JArray.FromObject(effectIDs);
             var json = payload.ToString(Formatting.None);
 
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://openapi.prirotia.live/menu/custom-effects/delete")
+            var request = new HttpRequestMessage(HttpMethod.Post, OPENAPI_URL + "menu/custom-effects/delete")
             {
                 Headers =
                 {

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using PriroTia.Client.WebSocket.Actions;
 using PriroTia.Common;
 using PriroTia.Client.WebSocket.Data;
-using PriroTia.Client.WebSocket.Data.CustomEffects;
+using static PriroTia.Client.WebSocket.Data.CustomEffects;
 using PriroTia.Client.WebSocket.Metadata;
 
 namespace PriroTia.Client.WebSocket
@@ -32,7 +32,7 @@ namespace PriroTia.Client.WebSocket
         /// A request whose effect type is not among these flags is dropped without any response.
         /// These flags must be set before requests arrive.
         /// </summary>
-        public EffectType AllowedTypes { get; set; } = EffectType.NONE;
+        public EffectType AllowedTypes { get; set; } = EffectType.Game;
         public bool IsDisposed { get; private set; }
         /// <summary>
         /// The finalizer path passes false, so it neither disconnects nor unloads content. It only
@@ -175,13 +175,8 @@ namespace PriroTia.Client.WebSocket
                 if (success)
                 {
                     // A new session is started only after the code is redeemed. SessionReady is
-                    // raised only if both steps succeed.
-                    success = await ClientSocket.StartSession(true).ConfigureAwait(false);
-                }
-
-                if (success)
-                {
-                    SessionReady?.InvokeSafe();
+                    // raised, through the socket's event, only if both steps succeed.
+                    await ClientSocket.StartSession(true).ConfigureAwait(false);
                 }
             }
             catch (Exception ex)
@@ -251,13 +246,13 @@ namespace PriroTia.Client.WebSocket
             if (!ContentLoaded)
             {
                 Log.Debug("Received effect request but content is not loaded.");
-                ClientSocket.Respond(request, EffectStatus.FAILED_TEMPORARY, StandardErrors.INVALID_GAMEMODE, null);
+                ClientSocket.Respond(request, EffectStatus.FailTemporary, StandardErrors.BadGameState, null);
                 return;
             }
             else if (request.Effect == null)
             {
                 Log.Debug("Received effect request with null effect.");
-                ClientSocket.Respond(request, EffectStatus.FAILED_TEMPORARY, StandardErrors.INVALID_PARAM, "Effect is null.");
+                ClientSocket.Respond(request, EffectStatus.FailTemporary, StandardErrors.BadRequest, "Effect is null.");
                 return;
             }
             else if (!AllowedTypes.HasFlag(request.Effect.EffectType))
@@ -268,13 +263,13 @@ namespace PriroTia.Client.WebSocket
             else if (request.Effect?.ID is null)
             {
                 Log.Debug("Received effect request with null or missing effect ID.");
-                ClientSocket.Respond(request, EffectStatus.FAILED_TEMPORARY, StandardErrors.INVALID_PARAM, "Effect ID is null or missing.");
+                ClientSocket.Respond(request, EffectStatus.FailTemporary, StandardErrors.BadRequest, "Effect ID is null or missing.");
                 return;
             }
             else if (!EffectLoader.Effects.TryGetValue(request.Effect.ID, out _))
             {
                 Log.Debug($"Received request for unknown effect ID: {request.Effect.ID}");
-                ClientSocket.Respond(request, EffectStatus.FAILED_PERMANENT, StandardErrors.UNKNOWN_EFFECT);
+                ClientSocket.Respond(request, EffectStatus.FailPermanent, StandardErrors.EffectUnknown);
                 return;
             }
 
@@ -292,7 +287,7 @@ namespace PriroTia.Client.WebSocket
             catch (Exception ex)
             {
                 Log.Error($"Exception thrown while queueing effect '{request.Effect.ID}': {ex}");
-                ClientSocket.Respond(request, EffectStatus.FAILED_TEMPORARY, StandardErrors.UNKNOWN);
+                ClientSocket.Respond(request, EffectStatus.FailTemporary, StandardErrors.Unknown);
             }
         }
 

@@ -20,6 +20,7 @@ namespace PriroTia.Common
         /// <summary>
         /// For subclasses that fill in the fields themselves.
         /// </summary>
+        [JsonConstructor]
         protected DataResponse(BlockType type) : base(type) { }
         public DataResponse(string key, EffectStatus status, object value = null, SITimeSpan? timeRemaining = null, string message = "", Enum messageID = null, ErrorSource? errorSource = null, bool? abnormal = null) : base(BlockType.DataResponse)
         {

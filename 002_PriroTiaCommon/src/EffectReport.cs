@@ -42,7 +42,8 @@ namespace PriroTia.Common
             Message = message;
             MessageID = messageID?.ToCamelCase();
         }
-        public EffectReport(IEnumerable<string> ids, IdentifierType idType, EffectStatus status, string message = null) : base(BlockType.EffectReport)
+        [JsonConstructor]
+        public EffectReport(IEnumerable<string> ids, [JsonProperty("identifierType")] IdentifierType idType, EffectStatus status, string message = null) : base(BlockType.EffectReport)
         {
             // A null sequence leaves IDs null. This overload never sets MessageID.
             IDs = ids?.ToArray();

@@ -6,6 +6,19 @@ using System.Reflection;
 
 namespace PriroTia.Common
 {
+    public static class EnumEx
+    {
+        /// <summary>
+        /// The value's name, through the per-type cache of EnumEx&lt;T&gt;.
+        /// </summary>
+        public static string GetName<T>(this T value) where T : unmanaged, Enum => EnumEx<T>.GetName(value);
+
+        /// <summary>
+        /// The value's name in camel case, e.g. BadGameState gives "badGameState".
+        /// </summary>
+        public static string ToCamelCase(this Enum value) => value.ToString().ToCamelCase();
+    }
+
     /// <summary>
     /// Per-type caches and lookup tables, built once for each enum type T and shared by every
     /// thread; the static tables are computed when the type is first touched.

@@ -98,5 +98,128 @@ namespace PriroTia.Common {
         Effect = 0,
         Group,
         Category,
+        LegacyDefault,
+    }
+
+    [JsonConverter(typeof(CamelCaseStringEnumConverter<EffectStatus>))]
+    public enum EffectStatus {
+        Success = 0,
+        FailTemporary,
+        FailPermanent,
+        DelayEstimated,
+
+        TimedBegin,
+        TimedPause,
+        TimedResume,
+        TimedEnd,
+
+        Visible,
+        NotVisible,
+        Available,
+        Unavailable,
+    }
+
+    /// <summary>
+    /// BadGameState has a bit of its own, so HasFlag(BadGameState) holds for it alone.
+    /// </summary>
+    [JsonConverter(typeof(CamelCaseStringEnumConverter<StandardErrors>))]
+    public enum StandardErrors {
+        Unknown = 0,
+        ExceptionThrown,
+        BadRequest,
+        EffectUnknown,
+        EffectDisabled,
+        CannotParseNumber,
+        UnknownSelection,
+        AlreadyFailed,
+        ConnectorReadFailure,
+        ConnectorWriteFailure,
+        ConnectorNotConnected,
+        ConnectorNotSupported,
+        CooldownPerEffect,
+        CooldownGlobal,
+        RetryMaxTime,
+        RetryMaxAttempts,
+        PlayerNotFound,
+        CharacterNotFound,
+        EnemyNotFound,
+        ObjectNotFound,
+        PrerequisiteNotFound,
+        NoEmptyContainers,
+        PartyFull,
+        InvalidArea,
+        InvalidTarget,
+        NoValidTargets,
+        UnqueueablePending,
+        SpawnNotAllowedHere,
+        AlreadyMaximum,
+        AlreadyMinimum,
+        AlreadyAcquired,
+        AlreadyFinished,
+        ConflictingEffectRunning,
+        ConnectorError,
+        SettingsError,
+        GameObjectNotFound,
+        ObjectStateError,
+        AlreadyInState,
+        RangeError,
+        NoSession,
+        SessionEnding,
+        EffectNotImplemented,
+        PackResourceMissing,
+        EmulatorNotSupported,
+        EmulatorInvalidSetting,
+        BadGameState = 1 << 8,
+    }
+
+    [JsonConverter(typeof(CamelCaseStringEnumConverter<GameState>))]
+    public enum GameState {
+        Unknown = 0,
+        Ready,
+        /// <summary>
+        /// Another name of Ready: the state IGameStateManager calls ready.
+        /// </summary>
+        InLevel = Ready,
+        Error,
+        Unmodded,
+        WrongVersion,
+        NotFocused,
+        Loading,
+        Paused,
+        WrongMode,
+        SafeArea,
+        UntimedArea,
+        Cutscene,
+        BadPlayerState,
+        Menu,
+        Map,
+        InCombat,
+        NotInCombat,
+    }
+
+    /// <summary>
+    /// Stored as hundredths (see AlignmentEx).
+    /// </summary>
+    [JsonConverter(typeof(CamelCaseStringEnumConverter<Orderliness>))]
+    public enum Orderliness {
+        Chaotic = -100,
+        Neutral = 0,
+        Lawful  = 100,
+    }
+
+    [JsonConverter(typeof(CamelCaseStringEnumConverter<Morality>))]
+    public enum Morality {
+        Evil    = -100,
+        Neutral = 0,
+        Good    = 100,
+    }
+
+    /// <summary>
+    /// The default, Unicode, keeps the raw name; Ascii keeps only portable characters.
+    /// </summary>
+    [JsonConverter(typeof(CamelCaseStringEnumConverter<TextEncoding>))]
+    public enum TextEncoding {
+        Unicode = 0,
+        Ascii,
     }
 }

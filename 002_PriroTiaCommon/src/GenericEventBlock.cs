@@ -27,6 +27,7 @@ namespace PriroTia.Common
             Data = new Dictionary<string, object>();
         }
 
+        [JsonConstructor]
         public GenericEventBlock(string eventType, bool @internal)
             : base(BlockType.GenericEvent)
         {

@@ -32,7 +32,7 @@ namespace PriroTia.Common
         /// default colour in place.
         /// </summary>
         [JsonConstructor]
-        public ParameterColor(string name, string id, string hexColor)
+        public ParameterColor(string name, string id, [JsonProperty("value")] string hexColor)
             : base(name, id, ParameterType.HexColor)
         {
             if(!HexColorConverter.TryParse(hexColor, out Value))

@@ -83,19 +83,19 @@ namespace PriroTia.Client.WebSocket.Data
                     case "effect-request":
                         try
                         {
-                            var effectRequest = payload.ToObject<PriroTia.Common.EffectRequest>(serializer)
+                            var effectRequest = payload.ToObject<global::PriroTia.Common.EffectRequest>(serializer)
                                 ?? throw new JsonSerializationException("Invalid payload for effect-request.");
                             return new ServerMessage(domain, type, effectRequest);
                         }
                         catch (Exception e)
                         {
-                            PriroTia.Common.Log.Error(e, $"Failed to deserialize effect-request payload: {e}");
+                            global::PriroTia.Common.Log.Error(e, $"Failed to deserialize effect-request payload: {e}");
                             throw new JsonSerializationException("Failed to deserialize effect-request payload.");
                         }
                     // Unknown types are logged and give null rather than throwing, so a new server
                     // type does not stop reading.
                     default:
-                        PriroTia.Common.Log.Error($"Unknown message type: {type}");
+                        global::PriroTia.Common.Log.Error($"Unknown message type: {type}");
                         return null;
                 }
             }

@@ -13,7 +13,7 @@ namespace PriroTia.Client.WebSocket.Data
         public string name;
         public string[] roles;
         public App app;
-        public struct App
+        public class App
         {
             public string appID;
             public string[] scopes;

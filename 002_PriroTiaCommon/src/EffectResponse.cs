@@ -1,31 +1,44 @@
-using PriroTia.Common;
 using Newtonsoft.Json;
 using System;
 
-namespace PriroTia.Client.WebSocket
+namespace PriroTia.Common
 {
 	[Serializable]
-	public class EffectResponse
+	public class EffectResponse : ResponseBlock
 	{
 		[JsonProperty(PropertyName = "status")]
 		public EffectStatus Status { get; }
 
-		[JsonProperty(PropertyName = "message")]
-		public string Message;
-
 		[JsonProperty(PropertyName = "standardError")]
 		public StandardErrors? StandardError;
 
-		public EffectResponse(EffectStatus status, string message = null)
+		[JsonProperty(PropertyName = "timeRemaining")]
+		public SITimeSpan? TimeRemaining;
+
+		public EffectResponse(EffectStatus status, string message = null) : base(BlockType.EffectResponse)
 		{
 			Status = status;
 			Message = message;
 		}
 
-		public EffectResponse(EffectStatus status, StandardErrors error)
+		public EffectResponse(EffectStatus status, StandardErrors error) : base(BlockType.EffectResponse)
 		{
 			Status = status;
 			StandardError = error;
+		}
+
+		/// <summary>
+		/// The answer to one request; messageID is sent as its camel-case name.
+		/// </summary>
+		[JsonConstructor]
+		public EffectResponse(Guid request, EffectStatus status, SITimeSpan? timeRemaining, string message, StandardErrors? messageID) : base(BlockType.EffectResponse)
+		{
+			Request = request;
+			Status = status;
+			TimeRemaining = timeRemaining;
+			Message = message;
+			StandardError = messageID;
+			MessageID = messageID?.ToCamelCase();
 		}
 
 		public static implicit operator EffectResponse(EffectStatus status) => new EffectResponse(status);
