@@ -17,6 +17,7 @@ namespace PriroTia.Common
         [JsonProperty(PropertyName = "priority", DefaultValueHandling = DefaultValueHandling.Ignore)]
         public int Priority;
 
+        [JsonConstructor]
         public Parameter(string name, string id)
         {
             Name = name;
