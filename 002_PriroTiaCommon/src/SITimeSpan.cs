@@ -7,7 +7,7 @@ namespace PriroTia.Common
     /// A span of time in seconds. In JSON it is a plain number of seconds.
     /// </summary>
     [Serializable, JsonConverter(typeof(Converter))]
-    public readonly struct SITimeSpan : IComparable<SITimeSpan>, IEquatable<SITimeSpan>
+    public readonly struct SITimeSpan : IComparable<SITimeSpan>
     {
         public static readonly SITimeSpan Zero = new SITimeSpan(0);
 
@@ -19,13 +19,7 @@ namespace PriroTia.Common
         public static SITimeSpan FromMinutes(double minutes) => new SITimeSpan(minutes * 60);
 
         public int CompareTo(SITimeSpan other) => TotalSeconds.CompareTo(other.TotalSeconds);
-        public bool Equals(SITimeSpan other) => TotalSeconds.Equals(other.TotalSeconds);
-        public override bool Equals(object obj) => obj is SITimeSpan other && Equals(other);
-        public override int GetHashCode() => TotalSeconds.GetHashCode();
-        public override string ToString() => $"{TotalSeconds}s";
 
-        public static bool operator ==(SITimeSpan a, SITimeSpan b) => a.TotalSeconds == b.TotalSeconds;
-        public static bool operator !=(SITimeSpan a, SITimeSpan b) => a.TotalSeconds != b.TotalSeconds;
         public static bool operator >(SITimeSpan a, SITimeSpan b) => a.TotalSeconds > b.TotalSeconds;
         public static bool operator <(SITimeSpan a, SITimeSpan b) => a.TotalSeconds < b.TotalSeconds;
         public static bool operator >=(SITimeSpan a, SITimeSpan b) => a.TotalSeconds >= b.TotalSeconds;

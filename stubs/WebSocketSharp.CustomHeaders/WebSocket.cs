@@ -22,6 +22,7 @@ namespace WebSocketSharp.CustomHeaders
         private readonly Uri m_url;
         private readonly object m_lock = new object();
         private ClientWebSocket m_socket;
+        private HttpMessageInvoker m_invoker;
         private Task m_receiveTask;
         private int m_closeRaised;
 
@@ -51,6 +52,7 @@ namespace WebSocketSharp.CustomHeaders
             {
                 if (ReadyState == WebSocketState.Open) return;
                 m_socket?.Dispose();
+                m_invoker?.Dispose();
                 m_socket = socket = new ClientWebSocket();
                 m_closeRaised = 0;
             }
@@ -60,9 +62,9 @@ namespace WebSocketSharp.CustomHeaders
                 foreach (var header in CustomHeaders ?? Array.Empty<KeyValuePair<string, string>>())
                     socket.Options.SetRequestHeader(header.Key, header.Value);
 
-                var handler = new SocketsHttpHandler();
-                handler.SslOptions = new SslClientAuthenticationOptions { EnabledSslProtocols = SslConfiguration.EnabledSslProtocols };
-                socket.ConnectAsync(m_url, new HttpMessageInvoker(handler), CancellationToken.None).GetAwaiter().GetResult();
+                var handler = new SocketsHttpHandler { SslOptions = new SslClientAuthenticationOptions { EnabledSslProtocols = SslConfiguration.EnabledSslProtocols } };
+                m_invoker = new HttpMessageInvoker(handler);
+                socket.ConnectAsync(m_url, m_invoker, CancellationToken.None).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
