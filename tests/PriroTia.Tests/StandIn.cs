@@ -110,36 +110,24 @@ namespace PriroTia.Tests
         /// Calls Update every 50 ms, a tenth of a second at a time, as a game would, until the
         /// condition holds.
         /// </summary>
-        public static async Task<bool> Play(PriroTiaClient client, Func<Task<bool>> until, double seconds = 10)
+        public static Task<bool> Play(PriroTiaClient client, Func<Task<bool>> until, double seconds = 10) => Poll(async () =>
         {
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!await until())
-            {
-                if (DateTime.UtcNow > end) return false;
-                client.Update(0, 0.1);
-                await Task.Delay(50);
-            }
-            return true;
-        }
+            if (await until()) return true;
+            client.Update(0, 0.1);
+            return false;
+        }, seconds, 50);
 
-        public static async Task<bool> Eventually(Func<bool> condition, double seconds = 10)
-        {
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > end) return false;
-                await Task.Delay(50);
-            }
-            return true;
-        }
+        public static Task<bool> Eventually(Func<bool> condition, double seconds = 10) => Poll(() => Task.FromResult(condition()), seconds, 50);
 
-        public static async Task<bool> Eventually(Func<Task<bool>> condition, double seconds = 10)
+        public static Task<bool> Eventually(Func<Task<bool>> condition, double seconds = 10) => Poll(condition, seconds, 100);
+
+        private static async Task<bool> Poll(Func<Task<bool>> condition, double seconds, int intervalMilliseconds)
         {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             while (!await condition())
             {
                 if (DateTime.UtcNow > end) return false;
-                await Task.Delay(100);
+                await Task.Delay(intervalMilliseconds);
             }
             return true;
         }
