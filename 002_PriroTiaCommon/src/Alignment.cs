@@ -55,12 +55,19 @@ namespace PriroTia.Common
             public override Alignment ReadJson(JsonReader reader, Type objectType, Alignment existingValue, bool hasExistingValue, JsonSerializer serializer)
             {
                 var jObject = JObject.Load(reader);
-                // A missing property becomes Neutral. The value is read through the serializer's
-                // enum handling, not scaled back up by 100.
-                var order = jObject["orderliness"]?.ToObject<Orderliness>(serializer) ?? Orderliness.Neutral;
-                var moral = jObject["morality"]?.ToObject<Morality>(serializer) ?? Morality.Neutral;
+                // A missing property becomes Neutral. A number is the written float, scaled back up
+                // by 100; anything else is read through the serializer's enum handling.
+                var order = ReadAxis(jObject["orderliness"], serializer, Orderliness.Neutral);
+                var moral = ReadAxis(jObject["morality"], serializer, Morality.Neutral);
                 return new Alignment(order, moral);
             }
+
+            private static T ReadAxis<T>(JToken token, JsonSerializer serializer, T neutral) where T : struct, Enum => token?.Type switch
+            {
+                null => neutral,
+                JTokenType.Float or JTokenType.Integer => (T)Enum.ToObject(typeof(T), (int)Math.Round(token.Value<float>() * 100)),
+                _ => token.ToObject<T>(serializer)
+            };
         }
     }
 }

@@ -10,11 +10,11 @@ namespace PriroTia.Common
         [JsonProperty(PropertyName = "key")] public string Key;
 
         /// <summary>
-        /// These are get-only and set only by the follow-up constructor, so a plain request leaves
-        /// them null.
+        /// These are set only by the follow-up constructor and when read from JSON, so a plain
+        /// request leaves them null.
         /// </summary>
-        [JsonProperty(PropertyName = "followUpTo")] public Guid? FollowUpTo { get; }
-        [JsonProperty(PropertyName = "followUpIndex")] public uint? FollowUpIndex { get; }
+        [JsonProperty(PropertyName = "followUpTo")] public Guid? FollowUpTo { get; private set; }
+        [JsonProperty(PropertyName = "followUpIndex")] public uint? FollowUpIndex { get; private set; }
 
         [JsonProperty(PropertyName = "attemptCount")]
         public uint AttemptCount { get; set; }
@@ -33,10 +33,7 @@ namespace PriroTia.Common
         [JsonIgnore] public bool LocalTest { get; set; }
 
         public DataRequest(string key) : base(BlockType.DataRequest) => Key = key;
-        /// <summary>
-        /// A follow-up is built with the GenericEvent block type, not DataRequest.
-        /// </summary>
-        private DataRequest(string key, Guid followUpTo, uint followUpIndex) : base(BlockType.GenericEvent)
+        private DataRequest(string key, Guid followUpTo, uint followUpIndex) : base(BlockType.DataRequest)
         {
             Key = key;
             FollowUpTo = followUpTo;
@@ -56,7 +53,8 @@ namespace PriroTia.Common
             LocalTest = LocalTest,
             RetryInterval = RetryInterval,
             RetryMaxAttempts = RetryMaxAttempts,
-            RetryMaxTime = RetryMaxTime
+            RetryMaxTime = RetryMaxTime,
+            AggressiveRetry = AggressiveRetry
         };
     }
 }

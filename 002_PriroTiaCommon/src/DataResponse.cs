@@ -81,9 +81,9 @@ namespace PriroTia.Common
         public static DataResponse FailTemporary(string key, string message = "") => new DataResponse(key, EffectStatus.FailTemporary, message: message);
         public static DataResponse FailPermanent(string key, string message = "") => new DataResponse(key, EffectStatus.FailPermanent, message: message);
         /// <summary>
-        /// The delay argument is not passed on, so TimeRemaining stays null.
+        /// The delay is passed on as TimeRemaining.
         /// </summary>
-        public static DataResponse DelayEstimated(string key, SITimeSpan delay = default, string message = "") => new DataResponse(key, EffectStatus.DelayEstimated, message: message);
+        public static DataResponse DelayEstimated(string key, SITimeSpan delay = default, string message = "") => new DataResponse(key, EffectStatus.DelayEstimated, timeRemaining: delay, message: message);
     }
 
     /// <summary>

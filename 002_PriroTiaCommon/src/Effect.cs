@@ -201,9 +201,9 @@ namespace PriroTia.Common
         public override bool Equals(object obj) => obj is not null && (ReferenceEquals(this, obj) || (obj.GetType() == typeof(Effect) && Equals((Effect)obj)));
         /// <summary>
         /// Must use the same case-insensitive comparer as Equals, so IDs that differ only in case
-        /// hash the same.
+        /// hash the same. A null ID hashes as an empty one.
         /// </summary>
-        public override int GetHashCode() => StringComparer.InvariantCultureIgnoreCase.GetHashCode(ID);
+        public override int GetHashCode() => StringComparer.InvariantCultureIgnoreCase.GetHashCode(ID ?? string.Empty);
 
         private class Converter : JsonConverter<Effect>
         {

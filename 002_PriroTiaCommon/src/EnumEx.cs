@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 
@@ -56,8 +57,9 @@ namespace PriroTia.Common
         {
             // Null, empty or whitespace-only input falls through to the shared false return below.
             if (string.IsNullOrWhiteSpace(value)) { /* skip everything and return false */ }
-            // looks up in cache - if found returns true with result
-            else if (_stringEnumCache.TryGetValue(value, out result)) return true;
+            // looks up in cache - if found returns true with result; a case-sensitive parse skips
+            // it, since a case-insensitive parse may have cached the same string
+            else if (ignoreCase && _stringEnumCache.TryGetValue(value, out result)) return true;
             // dotnet parse returns true with result - save to string cache and return true
             else if (Enum.TryParse(value, ignoreCase, out result))
             {
@@ -68,15 +70,15 @@ namespace PriroTia.Common
             }
             else
             {
-                // This fallback compares against each value's ToString, which mostly matches what
-                // Enum.TryParse already tried.
+                // This fallback compares against each value's ToString and its Description
+                // attribute, and caches the value it matched.
                 StringComparison comparer = ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
                 if (tryDescription)
                 {
                     foreach (T v in Values)
-                        if (string.Equals(value, v.ToString(), comparer))
+                        if (string.Equals(value, v.ToString(), comparer) || string.Equals(value, GetAttribute<DescriptionAttribute>(v)?.Description, comparer))
                         {
-                            _stringEnumCache[value] = result;
+                            _stringEnumCache[value] = result = v;
                             return true;
                         }
                 }

@@ -14,11 +14,11 @@ namespace PriroTia.Common
 
         public static void CompactNotNullElements<TValue>(this IList<TValue> arr)
         {
-            // Each null takes the value of the element just after it, in a single forward pass;
-            // the list keeps its length.
-            for (int i = arr.Count - 1, j = 0; j < i; j++)
-                if (arr[j] is null)
-                    arr[j] = arr[j + 1];
+            // The non-null elements move to the front in their order and the nulls to the end, in
+            // a single forward pass; the list keeps its length.
+            for (int i = 0, j = 0; i < arr.Count; i++)
+                if (arr[i] is not null)
+                    (arr[j], arr[i]) = (arr[i], arr[j++]);
         }
         /// <summary>
         /// The Delegate is cast to Action, so a delegate of another type throws

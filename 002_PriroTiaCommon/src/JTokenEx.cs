@@ -42,10 +42,9 @@ namespace PriroTia.Common
         {
             try
             {
-                // Collection types other than string are read only from a JArray; a scalar target
-                // is never read from an array. A string target is IEnumerable, so it would match
-                // only an array.
-                bool isArray = typeof(T).IsAssignableTo(typeof(IEnumerable));
+                // Collection types other than string are read only from a JArray; a scalar target,
+                // string included, is never read from an array.
+                bool isArray = typeof(T) != typeof(string) && typeof(T).IsAssignableTo(typeof(IEnumerable));
                 bool isToken = jToken is JArray;
                 if (isArray && isToken)
                 {
@@ -69,11 +68,11 @@ namespace PriroTia.Common
         {
             try
             {
-                bool isArray = typeof(T).IsAssignableTo(typeof(IEnumerable));
-                bool isToken = jToken is JArray;
+                // The token under key decides, as an array or not, whatever the token holding it.
+                bool isArray = typeof(T) != typeof(string) && typeof(T).IsAssignableTo(typeof(IEnumerable));
+                bool isToken = jToken[key] is JArray;
                 if (isArray && isToken)
                 {
-                    // Indexes the array by key before converting, so key must be an array index.
                     value = jToken[key].ToObject<T>();
                     return true;
                 }

@@ -47,11 +47,12 @@ namespace PriroTia.Common
 
         private static string BASE_DIRECTORY = string.Empty;
         private static readonly object BASE_DIRECTORY_LOCK = new object();
-        private static bool s_baseDirectoryResolved = false;
+        private static volatile bool s_baseDirectoryResolved = false;
 
         /// <summary>
-        /// Resolved once per process using double-checked locking. The flag is set before the work
-        /// starts, so a failure is never retried and turns file output off for good.
+        /// Resolved once per process using double-checked locking. The flag is set once the work
+        /// is done, so no caller reads the directory before it is resolved, and a failure is never
+        /// retried and turns file output off for good.
         /// </summary>
         private static string EnsureBaseDirectory()
         {
@@ -62,8 +63,6 @@ namespace PriroTia.Common
             {
                 if (s_baseDirectoryResolved)
                     return BASE_DIRECTORY;
-
-                s_baseDirectoryResolved = true;
 
                 try
                 {
@@ -95,6 +94,8 @@ namespace PriroTia.Common
                     BASE_DIRECTORY = string.Empty;
                     OverrideFileOutput = false;
                 }
+
+                s_baseDirectoryResolved = true;
             }
 
             return BASE_DIRECTORY;

@@ -28,7 +28,8 @@ namespace PriroTia.Common
             if (type.IsEnum) type = Enum.GetUnderlyingType(type);
             if (type.IsArray)
             {
-                type = type.GetElementType();
+                type = type.GetElementType()!;
+                if (type.IsEnum) type = Enum.GetUnderlyingType(type);
                 return checked(Marshal.SizeOf(type) * ((Array)value).Length);
             }
             return Marshal.SizeOf(type);

@@ -96,11 +96,10 @@ namespace PriroTia.Common
             }
 
             /// <summary>
-            /// The name is written in camel case, so HexColor comes out as "hexColor", which
-            /// ReadJson does not accept as the string "hex-color".
+            /// Writes the string forms that ReadJson accepts: "options" and "hex-color".
             /// </summary>
             public override void WriteJson(JsonWriter writer, ParameterType value, JsonSerializer serializer)
-                => writer.WriteValue(value.ToCamelCase());
+                => writer.WriteValue(value == ParameterType.HexColor ? "hex-color" : value.ToCamelCase());
         }
     }
 }

@@ -56,7 +56,10 @@ namespace PriroTia.Common
 				var type = obj["type"].ToObject<ParameterType>(serializer);
 				if (type != ParameterType.Options) return new ParameterDef(name, id, type);
 
-				var items = (from i in (obj["items"]?.ToObject<List<Parameter>>(serializer) ?? Enumerable.Empty<Parameter>()) select i);
+				// Reads an "items" list, or the "options" object keyed by option ID that WriteJson writes.
+				var items = (from i in (obj["items"]?.ToObject<List<Parameter>>(serializer)
+					?? (obj["options"] as JObject)?.Properties().Select(o => new Parameter(o.Value.Value<string>("name"), o.Name) { Priority = o.Value.Value<int?>("priority") ?? 0 })
+					?? Enumerable.Empty<Parameter>()) select i);
 				return new ParameterDef(name, id, items);
 			}
 		}

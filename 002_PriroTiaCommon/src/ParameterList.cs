@@ -42,6 +42,10 @@ namespace PriroTia.Common
 			public override ParameterList ReadJson(JsonReader reader, System.Type objectType, ParameterList existingValue, bool hasExistingValue, JsonSerializer serializer)
 			{
 				var ret = serializer.Deserialize<Dictionary<string, ParameterDef>>(reader);
+				// WriteJson drops each ID because the key carries it, so the key gives it back.
+				if (ret != null)
+					foreach (var (key, def) in ret)
+						if (def != null) def.ID ??= key;
 
 				return ret == null ? null : new ParameterList(ret);
 			}

@@ -28,11 +28,8 @@ public readonly struct QuantityRange : IEnumerable<uint>
     /// The range of quantities that can be selected.
     /// </summary>
     /// <param name="maximum">The maximum quantity that can be selected.</param>
-    public QuantityRange(uint maximum)
-    {
-        Minimum = 1;
-        Maximum = maximum;
-    }
+    /// <exception cref="ArgumentException">The <paramref name="maximum"/> is zero.</exception>
+    public QuantityRange(uint maximum) : this(1, maximum) { }
 
     /// <summary>
     /// The range of quantities that can be selected.

@@ -15,15 +15,15 @@ namespace PriroTia.Common
     public static class TypeEx
     {
         /// <summary>
-        /// A plain Dictionary shared by every caller, keyed by the checked type and holding its
-        /// GetInterfaces result.
+        /// A ConcurrentDictionary shared by every caller and thread, keyed by the checked type and
+        /// holding its GetInterfaces result.
         /// </summary>
-        private static readonly Dictionary<Type, Type[]> INTERFACE_CACHE = new Dictionary<Type, Type[]>();
+        private static readonly ConcurrentDictionary<Type, Type[]> INTERFACE_CACHE = new ConcurrentDictionary<Type, Type[]>();
         /// <summary>
-        /// Keyed by type and method name only, so an overloaded static method resolves to one
-        /// cached entry per name.
+        /// Keyed by type, method name and argument types, so each overload of a static method has
+        /// its own cached entry.
         /// </summary>
-        private static readonly ConcurrentDictionary<(Type, string), MethodInfo> _invokeMethodCache = new ConcurrentDictionary<(Type, string), MethodInfo>();
+        private static readonly ConcurrentDictionary<(Type, string, string), MethodInfo> _invokeMethodCache = new ConcurrentDictionary<(Type, string, string), MethodInfo>();
 
         public static bool IsAssignableTo(this Type sourceType, Type targetType)
         {
@@ -231,8 +231,9 @@ namespace PriroTia.Common
             else if (type == typeof(string))
                 return "string";
             else if (type.IsGenericType)
-                // basic support for generic types, still can't handle tuples or multidimensional arrays
-                return type.Name.Remove(type.Name.IndexOf('`'));
+                // basic support for generic types, still can't handle tuples or multidimensional arrays;
+                // a type nested in a generic class has no backtick in its name
+                return type.Name.Split('`')[0];
             else
                 return type.Name;
         }
@@ -356,14 +357,17 @@ namespace PriroTia.Common
         /// The first result is cached, including a null result for a missing method, so a method
         /// added after the first lookup is never found.
         /// </summary>
-        private static MethodInfo GetCachedStaticMethod(Type type, string methodName)
+        private static MethodInfo GetCachedStaticMethod(Type type, string methodName, params Type[] parameterTypes)
         {
-            return _invokeMethodCache.GetOrAdd((type, methodName), _ => type.GetMethod(methodName, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static));
+            // The overload that fits the argument types wins; a method that is not overloaded is
+            // also found by name alone, such as for a null argument.
+            const BindingFlags FLAGS = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static;
+            return _invokeMethodCache.GetOrAdd((type, methodName, string.Join<Type>(",", parameterTypes)), _ => type.GetMethod(methodName, FLAGS, null, parameterTypes, null) ?? type.GetMethod(methodName, FLAGS));
         }
 
         public static object InvokeStaticMethod(this Type type, string methodName, params object[] parameters)
         {
-            var method = GetCachedStaticMethod(type, methodName);
+            var method = GetCachedStaticMethod(type, methodName, Array.ConvertAll(parameters, p => p?.GetType() ?? typeof(object)));
             if (method is null)
                 throw new MissingMethodException(type.FullName, methodName);
 
@@ -382,7 +386,7 @@ namespace PriroTia.Common
 
         public static TResult InvokeStaticMethod<T1, TResult>(this Type type, string methodName, T1 arg1)
         {
-            var method = GetCachedStaticMethod(type, methodName);
+            var method = GetCachedStaticMethod(type, methodName, typeof(T1));
             if (method is null)
                 throw new MissingMethodException(type.FullName, methodName);
 
@@ -413,7 +417,7 @@ namespace PriroTia.Common
 
         /// <summary>
         /// Scans every type in every loaded assembly and returns the first match by short or full
-        /// name. An assembly whose types cannot be loaded causes GetTypes to throw.
+        /// name. Of an assembly whose types cannot all be loaded, the loaded ones are scanned.
         /// </summary>
         public static bool TryFindByName(string typeName, [MaybeNullWhen(false)] out Type type)
         {
@@ -441,10 +445,16 @@ namespace PriroTia.Common
                 normalizedShort = $"{shortName}`{arity}";
             }
 
-            type = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes()).FirstOrDefault(t => t.Name == typeName || t.FullName == typeName
+            type = AppDomain.CurrentDomain.GetAssemblies().SelectMany(LoadableTypes).FirstOrDefault(t => t.Name == typeName || t.FullName == typeName
                                                                                                              || (normalizedShort is not null && t.Name == normalizedShort)
                                                                                                              || (normalizedFull is not null && t.FullName == normalizedFull));
             return type is not null;
+        }
+
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try { return assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t is not null); }
         }
     }
 }

@@ -10,25 +10,24 @@ namespace PriroTia.Common
     public static class StringEx
     {
         /// <summary>
-        /// Builds length * repetitions chars plus a trailing '\0', which stops new string(char*) at
-        /// the right place. For "ab" and 3 the buffer size is 7 and the result is "ababab". An
-        /// empty source gives "".
+        /// Builds length * repetitions chars in a heap buffer, so a long result cannot overflow the
+        /// stack. For "ab" and 3 the buffer size is 6 and the result is "ababab". An empty source
+        /// gives "".
         /// </summary>
-        public static unsafe string Repeat(this string source, int repetitions)
+        public static string Repeat(this string source, int repetitions)
         {
             int length = source.Length;
-            int size = checked(length * repetitions + 1);
-            char* chars = stackalloc char[size];
+            int size = checked(length * repetitions);
+            char[] chars = new char[size];
 
             for (int i = 0; i < repetitions; i = checked(i + 1))
             {
                 for (int f = 0; f < length; f = checked(f + 1))
                 {
-                    *(chars + checked(f + i * length)) = source[f];
+                    chars[checked(f + i * length)] = source[f];
                 }
             }
 
-            *(chars + size - 1) = '\0';
             return new string(chars);
         }
 

@@ -45,6 +45,15 @@ namespace PriroTia.Tests
             Assert.Equal("Jump", Effect.GetDisplayName("Jump", null));
             Assert.Equal(EffectType.Unknown, JsonConvert.DeserializeObject<Effect>(@"{ ""id"": ""x"", ""type"": ""hologram"" }").EffectType);
 
+            // What is written reads back: alignment floats, option items, parameter IDs and types.
+            var written = JsonConvert.DeserializeObject<Effect>(JsonConvert.SerializeObject(effect));
+            Assert.Equal(effect.Alignment, written.Alignment);
+            Assert.Equal(new[] { "big", "small" }, written.Parameters["size"].Select(o => o.ID));
+            Assert.Equal(("tint", ParameterBase.ParameterType.HexColor), (written.Parameters["tint"].ID, written.Parameters["tint"].Type));
+            var tint = JsonConvert.DeserializeObject<ParameterColor>(JsonConvert.SerializeObject(new ParameterColor("Tint", "tint", Color.Red)));
+            Assert.Equal(Color.Red.ToArgb(), tint.Value.ToArgb());
+            Assert.Throws<ArgumentException>(() => (QuantityRange)0u);
+
             Assert.Equal("myCoolEffect", Effect.SanitizeID("my cool_effect!"));
             Assert.Equal("_9Lives", Effect.SanitizeID("9 lives"));
             Assert.Equal("_", Effect.SanitizeID("!!"));
@@ -117,6 +126,9 @@ namespace PriroTia.Tests
 
             var dataRequest = RoundTrip(new DataRequest("health") { RetryMaxAttempts = 3, AttemptDuration = 2 });
             Assert.Equal(("health", 3u, 2.0), (dataRequest.Key, dataRequest.RetryMaxAttempts.Value, dataRequest.AttemptDuration.TotalSeconds));
+            var followUp = RoundTrip(dataRequest.GetFollowUp(1));
+            Assert.Equal(("health", 3u, dataRequest.ID), (followUp.Key, followUp.RetryMaxAttempts.Value, followUp.FollowUpTo.Value));
+            Assert.Equal(7, RoundTrip(DataResponse.DelayEstimated("health", 7)).TimeRemaining.Value.TotalSeconds);
 
             var dataResponse = RoundTrip(new DataResponse("health", EffectStatus.Success, "say \"hi\"", 4, messageID: StandardErrors.RangeError));
             Assert.Equal(("health", EffectStatus.Success, "say hi", 4.0, "rangeError"), (dataResponse.Key, dataResponse.Status, dataResponse.Value.Value<string>(), dataResponse.TimeRemaining.Value.TotalSeconds, dataResponse.MessageID));
@@ -190,6 +202,7 @@ namespace PriroTia.Tests
         {
             Assert.Equal("htmlParser", "HTMLParser".ToCamelCase());
             Assert.Equal("abab", "ab".Repeat(2));
+            Assert.Equal(15_000_000, "abc".Repeat(5_000_000).Length);
             Assert.Equal("key", "key=value".Until('='));
 
             Assert.Equal("badGameState", StandardErrors.BadGameState.ToCamelCase());
@@ -197,6 +210,8 @@ namespace PriroTia.Tests
             Assert.Equal(Sample.Second, EnumEx<Sample>.Parse("Second"));
             Assert.True(EnumEx<Sample>.TryParse("first", out var first) && first == Sample.First);
             Assert.True(EnumEx<GameState>.Values.Count > EnumEx<GameState>.DistinctValues.Count);
+            Assert.True(EnumEx<LogLevel>.TryParse("Warnings", true, true, out var described) && described == LogLevel.Warning);
+            Assert.Equal(8, new[] { LogLevel.Warning, LogLevel.Error }.GetUnmanagedSize());
 
             var list = new List<int> { 1, 2 };
             list.UnionWith(new[] { 2, 3, 3 });
@@ -204,6 +219,9 @@ namespace PriroTia.Tests
             var big = Enumerable.Range(0, 20).ToList();
             big.UnionWith(new[] { 5, 25, 25 });
             Assert.Equal(21, big.Count);
+            var gaps = new List<string> { null, "a", null, "b", "c", null };
+            gaps.CompactNotNullElements();
+            Assert.Equal(new[] { "a", "b", "c", null, null, null }, gaps);
 
             var then = Task.FromException<int>(new InvalidOperationException()).Then(v => v + 1);
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => then);
@@ -216,9 +234,13 @@ namespace PriroTia.Tests
             Assert.Equal(1, ran);
 
             Assert.True(typeof(List<int>).ImplementsInterface(typeof(IEnumerable<>)));
+            Assert.Equal(("Enumerator", 4), (typeof(List<int>.Enumerator).GetSimpleName(), typeof(Math).InvokeStaticMethod("Max", 3, 4)));
             Assert.Null(((string)null).IfNotNull(s => s.ToUpper()));
             Assert.Equal(new[] { "id" }, new JObject { ["id"] = 1, ["other"] = 2 }.RemovePropertiesExcept("id").Properties().Select(p => p.Name));
             Assert.True(JValue.CreateNull().IsNull());
+            var holder = new JObject { ["name"] = "x", ["list"] = new JArray(1, 2) };
+            Assert.Equal("x", holder["name"].GetValueSafe<string>());
+            Assert.True(holder.TryGetValue<List<int>>("list", out var items) && items.SequenceEqual(new[] { 1, 2 }));
 
             var viewer = new UserRecord("cc1", "twitch", "42", "Zoë_99", "zoe");
             Assert.Equal(("Zo99", "Zoë_99", "twitch_42"), (viewer.PortableName, viewer.SanitizedName(TextEncoding.Unicode), viewer.ID));
