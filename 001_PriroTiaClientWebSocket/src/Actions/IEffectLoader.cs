@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using PriroTia.Common;
 
 namespace PriroTia.Client.WebSocket.Actions
@@ -27,7 +28,13 @@ namespace PriroTia.Client.WebSocket.Actions
 
             foreach (var destID in destEffectIDs)
             {
-                if (Effects.ContainsKey(destID))
+                if (string.IsNullOrWhiteSpace(destID))
+                {
+                    Log.Error("Destination effect IDs cannot be null or whitespace.");
+                    return false;
+                }
+
+                if (Effects.ContainsKey(destID) || destEffectIDs.Count(d => d == destID) > 1)
                 {
                     Log.Error($"Effect '{destID}' already exists. Clone operation aborted.");
                     return false;
@@ -47,8 +54,6 @@ namespace PriroTia.Client.WebSocket.Actions
 
             foreach (var destEffectID in destEffectIDs)
             {
-                // A blank ID is caught only here, after earlier IDs may already be added, so false
-                // can come back with some clones registered.
                 if (string.IsNullOrWhiteSpace(destEffectID))
                 {
                     Log.Error("Destination effect IDs cannot be null or whitespace.");
@@ -56,8 +61,6 @@ namespace PriroTia.Client.WebSocket.Actions
                     continue;
                 }
 
-                // An ID repeated in destEffectIDs passes the earlier check, but its second TryAdd
-                // fails.
                 if (!Effects.TryAdd(destEffectID, newEffect))
                 {
                     Log.Error($"Effect '{destEffectID}' already exists. Clone operation failed.");
