@@ -17,8 +17,8 @@ namespace PriroTia.Common
         /// The public pattern is case sensitive. SANITIZE is the same pattern with (?i), so it also
         /// matches text such as "(5 Mins)".
         /// </summary>
-        public static readonly Regex DURATION = new Regex(@"\(\s*(\d+)\s*(seconds?|minutes?|secs?|mins?|m|s)\s*\)");
-        private static readonly Regex SANITIZE = new Regex(@"(?i)\(\s*(\d+)\s*(seconds?|minutes?|secs?|mins?|m|s)\s*\)");
+        public static readonly Regex DURATION = new Regex(DURATION_S);
+        private static readonly Regex SANITIZE = new Regex("(?i)" + DURATION_S);
         private static readonly SITimeSpan ONE_MINUTE = SITimeSpan.FromMinutes(1);
 
         [JsonProperty(PropertyName = "id")]

@@ -143,8 +143,8 @@ public readonly struct QuantityRange : IEnumerable<uint>
                     var obj = JObject.Load(reader);
                     // A missing key counts as 1, and "min" wins over "minimum" when both are
                     // present.
-                    var minimum = (uint)(obj["min"] ?? obj["minimum"] ?? 1).Value<uint>();
-                    var maximum = (uint)(obj["max"] ?? obj["maximum"] ?? 1).Value<uint>();
+                    var minimum = (obj["min"] ?? obj["minimum"] ?? 1).Value<uint>();
+                    var maximum = (obj["max"] ?? obj["maximum"] ?? 1).Value<uint>();
 
                     return new QuantityRange(minimum, maximum);
                 }

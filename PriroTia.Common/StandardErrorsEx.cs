@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Reflection;
 using PriroTia.Games;
@@ -141,8 +140,6 @@ namespace PriroTia.Common
                         "The game state was not GameState.Ready."
             ) }
         };
-
-        private static ConcurrentDictionary<string, Type> _connectorTypes = new ConcurrentDictionary<string, Type>();
 
         /// <summary>
         /// Case-sensitive guess from a trailing lowercase 's'. "Keys" and "Boss" count as plural,

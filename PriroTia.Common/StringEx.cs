@@ -20,11 +20,11 @@ namespace PriroTia.Common
             int size = checked(length * repetitions);
             char[] chars = new char[size];
 
-            for (int i = 0; i < repetitions; i = checked(i + 1))
+            for (int i = 0; i < repetitions; i++)
             {
-                for (int f = 0; f < length; f = checked(f + 1))
+                for (int f = 0; f < length; f++)
                 {
-                    chars[checked(f + i * length)] = source[f];
+                    chars[f + i * length] = source[f];
                 }
             }
 
@@ -60,11 +60,11 @@ namespace PriroTia.Common
             int length = values[0].Length;
             string s = values[0];
 
-            for (int i = 1; i < count; i = checked(i + 1))
+            for (int i = 1; i < count; i++)
             {
                 if (values[i].Length != length) return false;
             }
-            for (int i = 1; i < count; i = checked(i + 1))
+            for (int i = 1; i < count; i++)
             {
                 if (!string.Equals(s, values[i], comparisonType)) return false;
             }
@@ -82,9 +82,9 @@ namespace PriroTia.Common
             for (int i = 0; i < length; i = checked(i + chopLength))
             {
                 int j = 0;
-                for (; j < chopLength; j = checked(j + 1))
+                for (; j < chopLength; j++)
                 {
-                    int index = checked(i + j);
+                    int index = i + j;
                     if (index >= length) { break; } // We've reached the end of the original value
                     *(valueOfChop + j) = value[index];
                 }
@@ -106,7 +106,7 @@ namespace PriroTia.Common
             var finishedFirstWord = false;
 
             var result = string.Empty;
-            for (var i = 0; i < input.Length; i = checked(i + 1))
+            for (var i = 0; i < input.Length; i++)
             {
                 var c = input[i];
 
@@ -123,10 +123,10 @@ namespace PriroTia.Common
                 // Once two capitals precede a lowercase char, the last capital starts the next
                 // word and is restored. "HTMLParser" builds "htmlp", turns it into "htmlPa" here,
                 // and ends as "htmlParser".
-                if (i > 1 && char.IsUpper(input[checked(i - 1)]) && char.IsUpper(input[checked(i - 2)]))
+                if (i > 1 && char.IsUpper(input[i - 1]) && char.IsUpper(input[i - 2]))
                 {
                     //This was an all caps acrnonym
-                    result = result.Substring(0, checked(result.Length - 1)) + char.ToUpper(input[checked(i - 1)]) + input[i];
+                    result = result.Substring(0, result.Length - 1) + char.ToUpper(input[i - 1]) + input[i];
                     continue;
                 }
 
@@ -196,7 +196,7 @@ namespace PriroTia.Common
             if ((hex.Length % 2) == 1) throw new Exception("The input value cannot have an odd number of digits");
 
             byte[] arr = new byte[hex.Length >> 1];
-            for (int i = 0; i < (hex.Length >> 1); i = checked(i + 1))
+            for (int i = 0; i < (hex.Length >> 1); i++)
             {
                 // Two chars per byte, high nibble first: "1F" gives 1 * 16 + 15 = 31. The checked
                 // cast throws OverflowException when a char pair yields more than 255.
@@ -209,7 +209,7 @@ namespace PriroTia.Common
         {
             var val = (int)hex;
             // Maps '0'-'9', 'A'-'F' and 'a'-'f' to 0-15. Other characters are not rejected here.
-            return checked(val - (val < 58 ? 48 : val < 97 ? 55 : 87));
+            return val - (val < 58 ? 48 : val < 97 ? 55 : 87);
         }
 
 

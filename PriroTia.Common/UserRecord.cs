@@ -41,9 +41,7 @@ namespace PriroTia.Common
         {
             get
             {
-                string? tmp;
-
-                tmp = Name;
+                string? tmp = Name;
                 if (!string.IsNullOrWhiteSpace(tmp))
                 {
                     // Keeps only ASCII letters, digits and spaces. For example "Zoë_99" becomes

@@ -26,8 +26,8 @@ namespace PriroTia.Client.WebSocket.Data
             AppID = appID;
             // Null scopes or packs stay null and are then left out of the JSON, not sent as empty
             // arrays.
-            Scopes = scopes?.ToArray() ?? null;
-            Packs = packs?.ToArray() ?? null;
+            Scopes = scopes?.ToArray();
+            Packs = packs?.ToArray();
             QrCode = qrCode;
 
             // 32 random bytes encode to 44 base64 characters with one '=' pad, so the trimmed
