@@ -178,9 +178,7 @@ namespace PriroTia.Client.WebSocket
 
             if (!string.IsNullOrWhiteSpace(userToken))
             {
-                // The null-coalesce is never reached here, because the whitespace check above
-                // already rejects null.
-                if (TryGetJwtContents(userToken ?? string.Empty, out var user))
+                if (TryGetJwtContents(userToken, out var user))
                 {
                     if (user.exp < DateTimeOffset.UtcNow)
                         Error("The provided token is expired. Token will be ignored.");
@@ -243,7 +241,7 @@ namespace PriroTia.Client.WebSocket
         /// <summary>
         /// Timer callback. Failures are swallowed by Forget, so the timer keeps running.
         /// </summary>
-        private void RefreshToken(object c) => RefreshToken().Forget();
+        private void RefreshToken(object state) => RefreshToken().Forget();
 
         public async Task RefreshToken()
         {
@@ -496,7 +494,7 @@ namespace PriroTia.Client.WebSocket
         public event Action<EffectRequest, EffectResponse> EffectResponseSent;
         public event Action<EffectReport> EffectReportSent;
 
-        private void SendKeepalivePing(object c)
+        private void SendKeepalivePing(object state)
         {
             // Leave the writer alone while a (re)connect is in flight; a Send on a socket that
             // is not open would be a no-op anyway, but skipping avoids spurious failure logs.
@@ -835,7 +833,7 @@ namespace PriroTia.Client.WebSocket
         public Task<bool> SubscribeTopic(params string[] topic) => SendRaw(new JObject { ["action"] = "subscribe", ["data"] = new JObject { ["token"] = m_jwt, ["topics"] = new JArray(topic) } });
         public Task<bool> SubscribeTopic(IEnumerable<string> topic) => SendRaw(new JObject { ["action"] = "subscribe", ["data"] = new JObject { ["token"] = m_jwt, ["topics"] = new JArray(topic) } });
 
-        public void RestartSessionIfNeeded(object c) => RestartSessionIfNeeded().Forget();
+        public void RestartSessionIfNeeded(object state) => RestartSessionIfNeeded().Forget();
         public async Task RestartSessionIfNeeded()
         {
             // The timer keeps ticking while AutoReconnect is off. Each tick just returns.

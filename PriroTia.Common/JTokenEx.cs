@@ -45,13 +45,13 @@ namespace PriroTia.Common
                 // Collection types other than string are read only from a JArray; a scalar target,
                 // string included, is never read from an array.
                 bool isArray = typeof(T) != typeof(string) && typeof(T).IsAssignableTo(typeof(IEnumerable));
-                bool isToken = jToken is JArray;
-                if (isArray && isToken)
+                bool tokenIsArray = jToken is JArray;
+                if (isArray && tokenIsArray)
                 {
                     value = jToken.ToObject<T>();
                     return true;
                 }
-                if (!isArray && !isToken)
+                if (!isArray && !tokenIsArray)
                 {
                     value = jToken.Value<T>();
                     return true;
@@ -70,13 +70,13 @@ namespace PriroTia.Common
             {
                 // The token under key decides, as an array or not, whatever the token holding it.
                 bool isArray = typeof(T) != typeof(string) && typeof(T).IsAssignableTo(typeof(IEnumerable));
-                bool isToken = jToken[key] is JArray;
-                if (isArray && isToken)
+                bool tokenIsArray = jToken[key] is JArray;
+                if (isArray && tokenIsArray)
                 {
                     value = jToken[key].ToObject<T>();
                     return true;
                 }
-                if (!isArray && !isToken)
+                if (!isArray && !tokenIsArray)
                 {
                     value = jToken.Value<T>(key);
                     return true;

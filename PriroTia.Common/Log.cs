@@ -77,11 +77,11 @@ namespace PriroTia.Common
                     {
                         try
                         {
-                            string np = Path.ChangeExtension(f, "prev");
-                            if (File.Exists(np))
-                                File.Delete(np);
+                            string previousPath = Path.ChangeExtension(f, "prev");
+                            if (File.Exists(previousPath))
+                                File.Delete(previousPath);
 
-                            File.Move(f, np);
+                            File.Move(f, previousPath);
                         }
                         catch
                         { }
@@ -107,21 +107,19 @@ namespace PriroTia.Common
             if (string.IsNullOrWhiteSpace(logName))
                 return;
 
-            string bd = EnsureBaseDirectory();
+            string baseDirectory = EnsureBaseDirectory();
 
-            if (string.IsNullOrEmpty(bd))
+            if (string.IsNullOrEmpty(baseDirectory))
                 return;
 
-            string fp = Path.Combine(bd, $"{logName}.log");
+            string filePath = Path.Combine(baseDirectory, $"{logName}.log");
 
             try
             {
                 // Write failures are swallowed so that logging can never throw into the caller.
-                File.AppendAllLines(fp, entries, Encoding.UTF8);
+                File.AppendAllLines(filePath, entries, Encoding.UTF8);
             }
             catch { }
-
-            return;
         }
 
         public static readonly LogInstance Instance = new LogInstance();

@@ -80,9 +80,9 @@ namespace PriroTia.Common
         {
             while (true)
             {
-                Type[] intTypes = toCheck.GetInterfaces();
-                foreach (var pintType in intTypes)
-                    if (pintType.IsGenericType && (pintType.GetGenericTypeDefinition() == generic))
+                Type[] interfaces = toCheck.GetInterfaces();
+                foreach (var interfaceType in interfaces)
+                    if (interfaceType.IsGenericType && (interfaceType.GetGenericTypeDefinition() == generic))
                         return true;
 
                 if (toCheck.IsGenericType && (toCheck.GetGenericTypeDefinition() == generic))

@@ -42,14 +42,14 @@ namespace PriroTia.Client.WebSocket.Actions
             }
 
             // Every check runs before cloning, so a failure up to here leaves Effects unchanged.
-            if (effect is not ICloneableEffect clonableEffect)
+            if (effect is not ICloneableEffect cloneableEffect)
             {
                 Log.Error($"Effect '{sourceEffectID}' does not support cloning.");
                 return false;
             }
 
             // One clone instance is registered under every destination ID.
-            var newEffect = clonableEffect.Clone(destEffectIDs);
+            var newEffect = cloneableEffect.Clone(destEffectIDs);
             var success = true;
 
             foreach (var destEffectID in destEffectIDs)
