@@ -12,7 +12,7 @@ using PriroTiaClient = PriroTia.Client.WebSocket.PriroTia;
 namespace PriroTia.Tests
 {
     /// <summary>
-    /// The client's jobs, run through PriroTia against the stand-in service.
+    /// The client's features, run through PriroTia against the stand-in service.
     /// </summary>
     public class ClientTests
     {

@@ -14,8 +14,8 @@ using Xunit;
 namespace PriroTia.Tests
 {
     /// <summary>
-    /// The shared part's jobs: effect definitions, protocol blocks, standard errors, logging and
-    /// helpers.
+    /// The shared part's features: effect definitions, protocol blocks, standard errors, logging
+    /// and helpers.
     /// </summary>
     public class CommonTests
     {
