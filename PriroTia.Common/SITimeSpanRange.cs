@@ -1,7 +1,5 @@
 using System;
 
-#nullable enable
-
 namespace PriroTia.Common
 {
     public class SITimeSpanRange
