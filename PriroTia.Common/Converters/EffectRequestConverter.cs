@@ -46,7 +46,7 @@ namespace PriroTia.Common.Converters {
                 if(obj["requester"]?.ToObject<UserRecord>(serializer) is UserRecord r) req.Viewers.Add(r);
             }
 
-            // This is derived from the viewer obj, so a request with no contributors and no
+            // This is derived from the viewer list, so a request with no contributors and no
             // requester counts as anonymous even without the flag.
             req.Anonymous           = (req.Viewers?.Count ?? 0) == 0;
             req.Admin               = obj.Value<bool?>("admin") ?? false;
